@@ -66,7 +66,7 @@ namespace Hand.Fendevio.Hojin.CopyTaxRateMaster {
             }
 
             // Only the drive letter of the startup folder is checked.
-            var drive = new DriveInfo(string.Format(@"{0}", Application.StartupPath[0]));
+            var drive = new DriveInfo(Application.StartupPath[0].ToString());
             var driveType = drive.DriveType;
 
             // This rejects Unknown and NoRootDirectory, the two lowest enum values, as well as
