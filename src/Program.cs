@@ -131,9 +131,9 @@ namespace Hand.Fendevio.Hojin.CopyTaxRateMaster {
             // The stored line endings are rewritten as the platform newline (CRLF), and the output
             // ends without a trailing newline. If the resource is missing, the stream is null and
             // StreamReader throws, which Main shows as an update error.
-            using (var assdata = Assembly.GetExecutingAssembly().GetManifestResourceStream(
+            using (var resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
                 "Hand.Fendevio.Hojin.CopyTaxRateMaster.TaxRateMaster.xml")) {
-                using (var reader = new StreamReader(assdata, Encoding.UTF8)) {
+                using (var reader = new StreamReader(resourceStream, Encoding.UTF8)) {
                     // FileMode.Create truncates an existing master, so a failure partway through
                     // leaves the file partly written.
                     using (var writestream =
